@@ -25,6 +25,29 @@ namespace CyreZo
 											IBandSelection
 
 	{
+		#region Constructor
+
+		/// <summary>
+		/// Creates the plug-in for the given device.
+		/// </summary>
+		/// <param name="device">Device driven by the plug-in.</param>
+		public TreoPlugin(HardwareDevice device) : base(device)
+		{
+			bugHandler = new BugsHandler();
+			shutdownDevice = new ManualResetEvent(false);
+
+			thrdTreo = new Thread(new ThreadStart(runTreoProcess));
+			thrdTreo.IsBackground = true;
+
+			curNetwork = new Gen25Network();
+			curNetwork.TypeOfNetwork = NetworkType.PCCardGSM;
+
+			rasCon = new RASConnection();
+			rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
+		}
+
+		#endregion
+
 		#region Private Members
 
 		/// <summary>
@@ -1523,7 +1546,7 @@ namespace CyreZo
 								if (device.DescriptiveName.Trim().Length == 0)
 									device.DescriptiveName = "Sony Ericsson";
 								if (((PCCardModem)device).IMEINo.Trim().Length == 0)
-									((PCCardModem)device).IMEINo = modem.IMSI;
+									((PCCardModem)device).IMEINo = strSerialNo;
 							}
 							// else don't adjust values
 
