@@ -55,8 +55,7 @@ namespace Host
 							break;
 						case "close":
 							print(plugin.CloseDevice());
-							open = false;
-							break;
+							return;
 						case "refresh":
 							plugin.RefreshDeviceData();
 							print("Name:", device.Name, "| DescriptiveName:", device.DescriptiveName, "| Manufacturer:", device.Manufacturer, "| Driver:", device.Driver, "| Firmware:", device.Firmware, "| IMEINo:", device.IMEINo);
