@@ -61,7 +61,7 @@ namespace Host
 							print("Name:", device.Name, "| DescriptiveName:", device.DescriptiveName, "| Manufacturer:", device.Manufacturer, "| Driver:", device.Driver, "| Firmware:", device.Firmware, "| IMEINo:", device.IMEINo);
 							break;
 						case "scan":
-							foreach (Gen25Network n in ((INetworkSelection)plugin).ScanForNetworks().Where(n => n != null))
+							foreach (Gen25Network n in ((INetworkSelection)plugin).ScanForNetworks())
 								print(n.Name, n.MCC + "/" + n.MNC, n.State);
 							break;
 						case "select":

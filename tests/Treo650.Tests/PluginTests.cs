@@ -58,7 +58,7 @@ namespace Treo650.Tests
 		[Fact]
 		public void ScanListsOperatorsWithCodesAndStates()
 		{
-			string[] found = rig.Plugin.ScanForNetworks().Where(n => n != null).Cast<Gen25Network>()
+			string[] found = rig.Plugin.ScanForNetworks().Cast<Gen25Network>()
 				.Select(n => n.Name + " " + n.MCC + "/" + n.MNC + " " + n.State).ToArray();
 			Assert.Equal(new[] { "Vodafone UK 234/15 Available", "O2 - UK 234/10 Available", "Orange 234/33 Forbidden" }, found);
 		}
@@ -88,6 +88,7 @@ namespace Treo650.Tests
 		{
 			Assert.True(rig.Plugin.SaveEntry(new PhonebookEntry(3, "+447700900111", "Alice")));
 			Assert.True(rig.Plugin.SaveEntry(new PhonebookEntry(4, "07700900222", "Bob")));
+			Assert.False(rig.Plugin.SaveEntry(new PhonebookEntry(251, "07700900333", "Carol")));
 			PhonebookMemory memory = rig.Plugin.GetMemorySettings();
 			Assert.Equal(2, memory.UsedLocations);
 			Assert.Equal(250, memory.TotalLocations);
@@ -278,6 +279,7 @@ namespace Treo650.Tests
 			Assert.True(rig.Plugin.SIMStatus.getStatus(SIMStateType.PUK));
 			Assert.True(rig.Plugin.EnterCredentials(Phone.Phone.Puk, "5555"));
 			Assert.Equal("5555", rig.Phone.Pin);
+			Assert.False(rig.Plugin.SIMStatus.getStatus(SIMStateType.PUK));
 			Assert.False(rig.Phone.PukPending);
 		}
 	}

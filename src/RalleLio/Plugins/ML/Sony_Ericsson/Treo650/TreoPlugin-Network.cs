@@ -112,7 +112,7 @@ namespace CyreZo
 												sWord = Regex.Replace(aMNC[3], "\"", "");
 
 												((Gen25Network)networks[j]).MCC = sWord.Substring(0, 3);
-												((Gen25Network)networks[j]).MNC = sWord.Substring(3, 2);
+												((Gen25Network)networks[j]).MNC = sWord.Substring(3);
 											}
 										}
 										
@@ -120,6 +120,8 @@ namespace CyreZo
 									}
 								}
 							}
+
+							Array.Resize(ref networks, j);
 						}
 					}
 				}
@@ -717,8 +719,8 @@ namespace CyreZo
 						{
 							simState.setStatus(SIMStateType.PIN, true);
 							simState.setStatus(SIMStateType.SIMHasDeck, true);
-							simState.setStatus(SIMStateType.PUK, true);
-							simState.setStatus(SIMStateType.LockedPIN, true);
+							simState.setStatus(SIMStateType.PUK, false);
+							simState.setStatus(SIMStateType.LockedPIN, false);
 						}
 
 					}

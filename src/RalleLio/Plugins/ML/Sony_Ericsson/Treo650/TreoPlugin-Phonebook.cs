@@ -218,6 +218,7 @@ namespace CyreZo
 						bLocked = true;
 
 						modem.WriteEntry(newEntry);
+						bReturn = true;
 					}
 				}
 				catch(Exception err)
@@ -233,8 +234,6 @@ namespace CyreZo
 							
 					#endregion
 				}
-
-				bReturn = true;
 			}
 			catch(Exception err)
 			{

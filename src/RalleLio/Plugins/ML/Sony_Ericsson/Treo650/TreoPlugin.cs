@@ -1217,7 +1217,7 @@ namespace CyreZo
 					}
 					catch(Exception)
 					{
-						new Exception("Problem in port opening...");
+						throw new Exception("Problem in port opening...");
 					}
 
 					enabled = modem.Power;
