@@ -460,11 +460,11 @@ namespace CyreZo
 				
 					// Names here are arbitrary.
 					// Reference: AT+OSBM Spec from Sony Ericsson. ok.
-					bands.Add(new Band("EGSM", 1, actualBand==1?true:false));
-					bands.Add(new Band("DCS", 2, actualBand==2?true:false));
-					bands.Add(new Band("PCS", 3, actualBand==3?true:false));
-					bands.Add(new Band("EGSM/PCS GSM900-DCS1800", 4, actualBand==4?true:false));
-					bands.Add(new Band("EGSM/PCS GSM900-PCS1800", 5, actualBand==5?true:false));
+					bands.Add(new Band("EGSM", 1, actualBand == 1));
+					bands.Add(new Band("DCS", 2, actualBand == 2));
+					bands.Add(new Band("PCS", 3, actualBand == 3));
+					bands.Add(new Band("EGSM/PCS GSM900-DCS1800", 4, actualBand == 4));
+					bands.Add(new Band("EGSM/PCS GSM900-PCS1800", 5, actualBand == 5));
 				}
 
 				return bands;

@@ -1222,7 +1222,7 @@ namespace CyreZo
 
 					enabled = modem.Power;
 
-					bugHandler.Log(LogInfoLevel.Detailed, "Modem Name : " + ((HardwareDevice)(PCCardModem)device).Name.ToString(), "JCM");
+					bugHandler.Log(LogInfoLevel.Detailed, "Modem Name : " + device.Name.ToString(), "JCM");
 					bugHandler.Log(LogInfoLevel.Detailed, "Modem Port : " + ((PCCardModem)device).Port.ToString(), "JCM");
 					bugHandler.Log(LogInfoLevel.Detailed, "Modem power : " + enabled.ToString(), "JCM");
 
@@ -1565,9 +1565,9 @@ namespace CyreZo
 							#endregion
 						}
 
-						((HardwareDevice)(PCCardModem)device).Driver = strModelId;
-						((HardwareDevice)(PCCardModem)device).Manufacturer = strManufacturer;
-						((HardwareDevice)(PCCardModem)device).Firmware = strRevId;
+						device.Driver = strModelId;
+						device.Manufacturer = strManufacturer;
+						device.Firmware = strRevId;
 
 					}
 				}
