@@ -106,7 +106,6 @@ namespace CyreZo
 		public PhonebookMemory GetMemorySettings()
 		{
 			PhonebookMemory pbMem = null;
-			string dummy = "";
 			int v1, v2;
 			v1 = v2 = 0;
 			bool bLocked = false;
@@ -152,7 +151,7 @@ namespace CyreZo
 					#endregion
 				}
 
-				pbMem = new PhonebookMemory(dummy, v1, v2);
+				pbMem = new PhonebookMemory("", v1, v2);
 			}
 			catch(Exception err)
 			{

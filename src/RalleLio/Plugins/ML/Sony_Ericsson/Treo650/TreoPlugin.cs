@@ -162,7 +162,7 @@ namespace CyreZo
 				{
 					SignalStrengthType lastRssi = SignalStrengthType.None;
 					int loopCount = 0;
-					SignalStrengthType newRssi = lastRssi = SignalStrengthType.None;
+					SignalStrengthType newRssi = SignalStrengthType.None;
 
 					string newProvider = "";
 
@@ -1166,8 +1166,7 @@ namespace CyreZo
         /// <returns>True if successful; false otherwise.</returns>
         public override bool OpenDevice()
 		{
-            bool processingStatus;
-            bool bLocked = processingStatus = false;
+            bool processingStatus = false;
 
 			try
 			{
@@ -1327,12 +1326,12 @@ namespace CyreZo
 
 #region Set device open and Done
 
-					processingStatus = bLocked = true;
+					processingStatus = true;
 
 				}
 				else
 				{
-					processingStatus = bLocked = true;
+					processingStatus = true;
 				}
 
 				#endregion
@@ -1350,7 +1349,7 @@ namespace CyreZo
 				#endregion
 
 				isCriticalActRunning = false;
-				isReady = bLocked;
+				isReady = processingStatus;
 
 				#region Release device to thread
 
