@@ -38,7 +38,7 @@ namespace CyreZo
 		/// Disconnects the connection.
 		/// </summary>
 		/// <returns>True if successful; false otherwise.</returns>
-		/// <exception cref="ConnnectionException">On connection exception.</exception>
+		/// <exception cref="ConnectionException">On connection exception.</exception>
 		public bool Disconnect()
 		{
 			bool processingStatus = false;
@@ -107,7 +107,7 @@ namespace CyreZo
 		/// Aborts the connection. Added rel 1.4.0.0
 		/// </summary>
 		/// <returns>True if successful; false otherwise.</returns>
-		/// <exception cref="ConnnectionException">On connection exception.</exception>
+		/// <exception cref="ConnectionException">On connection exception.</exception>
 		public bool AbortConnection()
 		{
 			return Disconnect();
@@ -119,7 +119,7 @@ namespace CyreZo
 		/// </summary>
 		/// <param name="profile">Profile to connect to.</param>
 		/// <returns>True if successful; false otherwise.</returns>
-		/// <exception cref="ConnnectionException">On connection exception.</exception>
+		/// <exception cref="ConnectionException">On connection exception.</exception>
 		public bool Connect(Profile profile)
 		{
 			bool processingStatus = false;

@@ -47,7 +47,7 @@ namespace CyreZo
 					{
 						bLocked = true;
 
-						string SNetworks = modem.Write("AT+COPS=?", 60000).Replace("+COPS: ", ""); // result should look like:
+						string sNetworks = modem.Write("AT+COPS=?", 60000).Replace("+COPS: ", ""); // result should look like:
 					
                         //+ COPS: (2, " ", " ", "23402"), (1, " ", " ", "23403"), (3, " ", " ", "23410"),
                         //(3, " ", " ", "23415"), (3, " ", " ", "23432"), (3, " ", " ", "23499"), (,
@@ -65,9 +65,9 @@ namespace CyreZo
 						//     1: Numeric form   e.g., "310170"
 						//     2: Short form     e.g., "TMO"
 
-						SNetworks = SNetworks.Substring(0, SNetworks.IndexOf(",,")+1);
+						sNetworks = sNetworks.Substring(0, sNetworks.IndexOf(",,")+1);
 
-						string[] aNetworks = Regex.Split(SNetworks.Replace("(", ""), "\\)," );
+						string[] aNetworks = Regex.Split(sNetworks.Replace("(", ""), "\\)," );
 
 						if (aNetworks.Length > 0)
 						{
@@ -79,13 +79,13 @@ namespace CyreZo
 								// Add in: 16/July/2007 rel 1.3.0.0 to filter out arbitrary splits done via PCRE SplitArray split above.
 								if(aNetworks[i] != null && aNetworks[i].Trim() != string.Empty) 
 								{
-									string[] aMNC = Regex.Split(aNetworks[i].Replace("+COPS: ", ""), "," );
+									string[] aFields = Regex.Split(aNetworks[i].Replace("+COPS: ", ""), "," );
 
-									if (aMNC.Length > 0)
+									if (aFields.Length > 0)
 									{
 										networks[j] = new Gen3Network();
 
-										string sWord = aMNC[0].Replace("(", "");
+										string sWord = aFields[0].Replace("(", "");
 										// state
 										//	0 = unknown;
 										//	1 = available;
@@ -101,15 +101,15 @@ namespace CyreZo
 											networks[j].State = NetworkStateType.Forbidden;
 
 										// Name
-										if (aMNC.Length > 1)
+										if (aFields.Length > 1)
 										{
-											((Gen25Network)networks[j]).Name = Regex.Replace(aMNC[1], "\"", "");
+											((Gen25Network)networks[j]).Name = Regex.Replace(aFields[1], "\"", "");
 
 											// MCC
-											if (aMNC.Length > 3)
+											if (aFields.Length > 3)
 											{
 												// MNC
-												sWord = Regex.Replace(aMNC[3], "\"", "");
+												sWord = Regex.Replace(aFields[3], "\"", "");
 
 												((Gen25Network)networks[j]).MCC = sWord.Substring(0, 3);
 												((Gen25Network)networks[j]).MNC = sWord.Substring(3);
@@ -208,7 +208,7 @@ namespace CyreZo
 		/// <summary>
 		/// Selects the given network.
 		/// </summary>
-		/// <param name="network">Network to select.</param>
+		/// <param name="newNetwork">Network to select.</param>
 		/// <returns>True if successful; false otherwise.</returns>
 		/// <exception cref="Exception">On any error.</exception>
 		public bool SelectNetwork(Network newNetwork)

@@ -106,8 +106,8 @@ namespace CyreZo
 		public PhonebookMemory GetMemorySettings()
 		{
 			PhonebookMemory pbMem = null;
-			int v1, v2;
-			v1 = v2 = 0;
+			int used, total;
+			used = total = 0;
 			bool bLocked = false;
 
 			try
@@ -134,7 +134,7 @@ namespace CyreZo
 					{
 						bLocked = true;
 
-						modem.GetPreferredPhonebook(phoneBook, ref v1, ref v2);
+						modem.GetPreferredPhonebook(phoneBook, ref used, ref total);
 					}
 				}
 				catch(Exception err)
@@ -151,7 +151,7 @@ namespace CyreZo
 					#endregion
 				}
 
-				pbMem = new PhonebookMemory("", v1, v2);
+				pbMem = new PhonebookMemory("", used, total);
 			}
 			catch(Exception err)
 			{
@@ -278,7 +278,7 @@ namespace CyreZo
 		/// <exception cref="Exception">On error.</exception>
 		public PhonebookCollection GetEntries()
 		{
-			PhonebookCollection mSummaries = null;
+			PhonebookCollection entries = null;
 			bool bLocked = false;
 
 			try
@@ -314,7 +314,7 @@ namespace CyreZo
 							GetMemorySettings();
 
 						if (pbookSummary != null)
-							mSummaries = modem.ReadEntries(pbookSummary.TotalLocations);
+							entries = modem.ReadEntries(pbookSummary.TotalLocations);
 						else
 							bugHandler.Log(LogInfoLevel.Detailed, "Unable to retrieve memory settings.","JCM");
 					}
@@ -356,7 +356,7 @@ namespace CyreZo
 				#endregion
 			}
 
-			return mSummaries;			
+			return entries;			
 		}
 		
 		#endregion

@@ -391,7 +391,7 @@ namespace CyreZo
 		/// <summary>
 		/// Sends an SMS message.
 		/// </summary>
-		/// <param name="newSms">SMS message in PDU format.</param>
+		/// <param name="newSMS">SMS message in PDU format.</param>
 		/// <returns>True if successful; false otherwise.</returns>
 		/// <exception cref="Exception">On error.</exception>
 		public int SendSMS(string newSMS)
