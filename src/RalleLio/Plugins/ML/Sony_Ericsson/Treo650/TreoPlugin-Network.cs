@@ -76,7 +76,7 @@ namespace CyreZo
 							int j = 0;
 							for (int i = 0; i < aNetworks.Length; i++)
 							{
-								// Add in: 16/July/2007 rel 1.3.0.0 to filter out arbitrary splits done via PCRE SplitArray split above.
+								// Add in: 16/July/2007 rel 1.3.0.0 to filter out arbitrary splits done via Regex.Split above.
 								if(aNetworks[i] != null && aNetworks[i].Trim() != string.Empty) 
 								{
 									string[] aFields = Regex.Split(aNetworks[i].Replace("+COPS: ", ""), "," );
@@ -482,7 +482,7 @@ namespace CyreZo
 
 
 		/// <summary>
-		/// Gets or sets simulation card status.
+		/// Gets or sets SIM card status.
 		/// </summary>
 		public SIMStateTypes SIMStatus
 		{

@@ -1470,18 +1470,18 @@ namespace CyreZo
         /// <returns>True if successful; false otherwise.</returns>
 		public override bool PauseProcess()
 		{
-			bool bClosed = false;
+			bool bPaused = false;
 
 			try
 			{
-				bClosed = true;
+				bPaused = true;
 			}
 			catch(Exception err)
 			{
 				bugHandler.Log(err, "JCM");
 			}
 
-			return bClosed;
+			return bPaused;
 		}
 
 
